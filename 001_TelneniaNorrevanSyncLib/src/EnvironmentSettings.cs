@@ -58,19 +58,19 @@ namespace Telnenia.Norrevan.Sync.Lib {
         /// <summary>
         /// Obtém a url do servidor de aplicativos
         /// </summary>
-        /// <returns>Retorna a url do servidor de aplicativos</returns>
+        /// <returns>Retorna a url do servidor de aplicativos, ou a da variável de ambiente NORREVAN_APP_SERVER_URL quando definida</returns>
         public static String GetAppServerUrl() {
             // The order is production first: the negated check picks APP_SERVER_URL whenever
             // IsDevelopmentMode is false. Swapping the operands would invert the choice.
-            return !IsDevelopmentMode() ? APP_SERVER_URL : DEV_APP_SERVER_URL;
+            return Environment.GetEnvironmentVariable("NORREVAN_APP_SERVER_URL") ?? (!IsDevelopmentMode() ? APP_SERVER_URL : DEV_APP_SERVER_URL);
         }
 
         /// <summary>
         /// Obtém a url do servidor de API
         /// </summary>
-        /// <returns>Retorna a url do servidor de API</returns>
+        /// <returns>Retorna a url do servidor de API, ou a da variável de ambiente NORREVAN_API_SERVER_URL quando definida</returns>
         public static String GetApiServerUrl() {
-            return !IsDevelopmentMode() ? API_SERVER_URL : DEV_API_SERVER_URL;
+            return Environment.GetEnvironmentVariable("NORREVAN_API_SERVER_URL") ?? (!IsDevelopmentMode() ? API_SERVER_URL : DEV_API_SERVER_URL);
         }
 
         /// <summary>

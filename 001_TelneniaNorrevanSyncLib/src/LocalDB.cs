@@ -427,7 +427,7 @@ namespace Telnenia.Norrevan.Sync.Lib
 		/// GetClientLog as a sync-wide message rather than one about a feature.
 		/// </summary>
 		internal static void Log(int clientID, int featureID, int syncToken, string message,
-			RequestData requestData)
+			RequestData requestData = null)
 		{
 			string clientDBURL =
 				  string.Format("Data Source=CACHE_{0}\\sync.db", clientID);

@@ -338,7 +338,7 @@ namespace Telnenia.Norrevan.Sync.Lib
                                                 val = null;
                                             }
                                         }
-                                        attributes.AddAttribute(header.ShapeColumnName, val);
+                                        attributes.Add(header.ShapeColumnName, val);
 
                                         if (exportFeatureAsPostgreSQL)
                                         {

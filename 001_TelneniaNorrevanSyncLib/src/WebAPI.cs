@@ -15,7 +15,6 @@ using Telnenia.Norrevan.Api.Models.V1.LinkModule.Entities;
 using Telnenia.Norrevan.Api.Models.V1.FileModule.Entities;
 using Telnenia.Norrevan.Api.Models.V1.GeometryModule.Entities;
 using Telnenia.Norrevan.Sync.Lib.Entities;
-using EnvironmentSettings = Telnenia.Norrevan.Sync.Lib.Properties.Settings;
 
 namespace Telnenia.Norrevan.Sync.Lib
 {
@@ -303,10 +302,10 @@ namespace Telnenia.Norrevan.Sync.Lib
         }
 
         #region Data
-        public static async Task<List<List<long>>> GetDataChanges(int feature, long epochstamp, bool deleted)
+        public static async Task<List<List<long>>> GetDataChanges(int feature, long epochstamp, bool tombstones)
         {
             var url = EnvironmentSettings.GetApiServerUrl() + "/api/Sync/GetDataChanges";
-            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + deleted;
+            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + tombstones;
 
             if (_activeSession != null)
                 url += "&session=" + _activeSession.SessionId;
@@ -332,10 +331,10 @@ namespace Telnenia.Norrevan.Sync.Lib
         #endregion
 
         #region Photo Module
-        public static async Task<List<List<long>>> GetPhotoFolderChanges(int feature, long epochstamp, bool deleted)
+        public static async Task<List<List<long>>> GetPhotoFolderChanges(int feature, long epochstamp, bool tombstones)
         {
             var url = EnvironmentSettings.GetApiServerUrl() + "/api/Sync/GetPhotoFolderChanges";
-            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + deleted;
+            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + tombstones;
 
             if (_activeSession != null)
                 url += "&session=" + _activeSession.SessionId;
@@ -360,10 +359,10 @@ namespace Telnenia.Norrevan.Sync.Lib
         #endregion
 
         #region File Module
-        public static async Task<List<List<long>>> GetFileFolderChanges(int feature, long epochstamp, bool deleted)
+        public static async Task<List<List<long>>> GetFileFolderChanges(int feature, long epochstamp, bool tombstones)
         {
             var url = EnvironmentSettings.GetApiServerUrl() + "/api/Sync/GetFileFolderChanges";
-            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + deleted;
+            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + tombstones;
 
             if (_activeSession != null)
                 url += "&session=" + _activeSession.SessionId;
@@ -389,10 +388,10 @@ namespace Telnenia.Norrevan.Sync.Lib
         #endregion
 
         #region Link Module
-        public static async Task<List<List<long>>> GetLinkChanges(int feature, long epochstamp, bool deleted)
+        public static async Task<List<List<long>>> GetLinkChanges(int feature, long epochstamp, bool tombstones)
         {
             var url = EnvironmentSettings.GetApiServerUrl() + "/api/Sync/GetLinkChanges";
-            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + deleted;
+            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + tombstones;
 
             if (_activeSession != null)
                 url += "&session=" + _activeSession.SessionId;
@@ -418,10 +417,10 @@ namespace Telnenia.Norrevan.Sync.Lib
         #endregion
 
         #region File Module
-        public static async Task<List<List<long>>> GetFileChanges(int feature, long epochstamp, bool deleted)
+        public static async Task<List<List<long>>> GetFileChanges(int feature, long epochstamp, bool tombstones)
         {
             var url = EnvironmentSettings.GetApiServerUrl() + "/api/Sync/GetFileChanges";
-            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + deleted;
+            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + tombstones;
 
             if (_activeSession != null)
                 url += "&session=" + _activeSession.SessionId;
@@ -456,10 +455,10 @@ namespace Telnenia.Norrevan.Sync.Lib
         #endregion
 
         #region Photo Module
-        public static async Task<List<List<long>>> GetPhotoChanges(int feature, long epochstamp, bool deleted)
+        public static async Task<List<List<long>>> GetPhotoChanges(int feature, long epochstamp, bool tombstones)
         {
             var url = EnvironmentSettings.GetApiServerUrl() + "/api/Sync/GetPhotoChanges";
-            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + deleted;
+            url += "?feature=" + feature + "&epochstamp=" + epochstamp + "&deleted=" + tombstones;
 
             if (_activeSession != null)
                 url += "&session=" + _activeSession.SessionId;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using NetTopologySuite.IO;
 using NetTopologySuite.Features;
 using NetTopologySuite.Geometries;
-using GeoAPI.Geometries;
 using NetTopologySuite.Operation.Polygonize;
 
 namespace Telnenia.Norrevan.Sync.Lib.ShapeModule.Business
@@ -12,8 +11,8 @@ namespace Telnenia.Norrevan.Sync.Lib.ShapeModule.Business
     {
         public void Test1()
         {
-            IGeometryFactory gFactory = new GeometryFactory();
-            var list = new List<IGeometry>();
+            GeometryFactory gFactory = new GeometryFactory();
+            var list = new List<Geometry>();
             WKTReader r = new WKTReader(gFactory);
             list.Add(r.Read("LINESTRING (0 0, 10 0)"));
             list.Add(r.Read("LINESTRING (10 0, 10 10)"));
@@ -33,7 +32,7 @@ namespace Telnenia.Norrevan.Sync.Lib.ShapeModule.Business
         public static void ShapeReader()        {
             string shapePath = @"D:\gis\incra\rodoviasbrasil";
             ShapefileReader shapeFileReader = new ShapefileReader(shapePath+".shp");
-            IGeometryCollection features = shapeFileReader.ReadAll();
+            GeometryCollection features = shapeFileReader.ReadAll();
             if(features.Count>0)
             {
                 Console.WriteLine("Ok!");
@@ -67,14 +66,14 @@ namespace Telnenia.Norrevan.Sync.Lib.ShapeModule.Business
 
         public static void ShapeWriter()
         {
-            IGeometryFactory gFactory = new GeometryFactory();
+            GeometryFactory gFactory = new GeometryFactory();
             ShapefileDataWriter shapeFileWriter = new ShapefileDataWriter(@"D:\syncwriter");
             LineString l1 = new LineString(new[] { new Coordinate(0,0), new Coordinate(1,0), new Coordinate(0,1) });
             IAttributesTable at = new AttributesTable();
-            at.AddAttribute("CAMPO1","Valor");
-            at.AddAttribute("CAMPO2", 123);
-            at.AddAttribute("CAMPO3", false);
-            at.AddAttribute("CAMPO4", DateTime.Now);
+            at.Add("CAMPO1","Valor");
+            at.Add("CAMPO2", 123);
+            at.Add("CAMPO3", false);
+            at.Add("CAMPO4", DateTime.Now);
             Feature f1 = new Feature(l1, at);
             Feature[] features = new Feature[1];
             features[0] = f1;

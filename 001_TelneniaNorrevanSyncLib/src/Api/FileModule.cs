@@ -1,0 +1,26 @@
+namespace Telnenia.Norrevan.Api.Models.V1.FileModule.Entities
+{
+    /// <summary>
+    /// Arquivo de um registro (RowId), dentro da pasta Parent.
+    /// </summary>
+    public class FileDTO
+    {
+        public int Id { get; set; }
+        public int RowId { get; set; }
+        public long Epochstamp { get; set; }
+        public string Name { get; set; }
+        public int Parent { get; set; }
+    }
+
+    /// <summary>
+    /// Pasta de arquivos de um registro; Parent 0 é a raiz.
+    /// </summary>
+    public class FileFolderDTO
+    {
+        public int Id { get; set; }
+        public int RowId { get; set; }
+        public int Parent { get; set; }
+        public long Epochstamp { get; set; }
+        public string Name { get; set; }
+    }
+}
