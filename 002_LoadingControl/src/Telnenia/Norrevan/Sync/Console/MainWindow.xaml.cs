@@ -661,19 +661,19 @@ namespace Telnenia.Norrevan.Sync.Console
 
             switch (status.CurrentStatus)
             {
-                case CurrentExportStatus.Aborting:
+                case CurrentExportStatus.Inactive:
                     LblExportStatus.Content = "";
                     LblExportDuration.Content = "";
                     ExportStatusRunningGroup.Visibility = Visibility.Hidden;
                     break;
 
-                case CurrentExportStatus.Waiting:
+                case CurrentExportStatus.WaitingSyncStop:
                     LblExportStatus.Content = "Aguardando Sincronização" + dots;
                     LblExportDuration.Content = FormatTimeSpan(delay);
                     ExportStatusRunningGroup.Visibility = Visibility.Hidden;
                     break;
 
-                case CurrentExportStatus.Starting:
+                case CurrentExportStatus.WaitingExportStart:
                     LblExportStatus.Content = "Aguardando Início da Exportação" + dots;
                     LblExportDuration.Content = FormatTimeSpan(delay);
                     ExportStatusRunningGroup.Visibility = Visibility.Hidden;
@@ -807,7 +807,7 @@ namespace Telnenia.Norrevan.Sync.Console
 
             // Running out of free space forces the waiting view even during a sync and leaves next
             // at zero, which keeps requesting a sync on each tick.
-            if (status.CurrentStatus != CurrentSyncStatus.Synchronizing || SyncManager.StoppedByLackOfFreeSpace)
+            if (status.CurrentStatus != CurrentSyncStatus.Running || SyncManager.StoppedByLackOfFreeSpace)
             {
                 StatusRunningGroup.Visibility = Visibility.Hidden;
                 StatusWaitingGroup.Visibility = Visibility.Visible;
