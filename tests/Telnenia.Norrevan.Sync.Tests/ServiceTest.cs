@@ -59,6 +59,11 @@ namespace Telnenia.Norrevan.Sync.Tests
         protected static void Synchronize()
         {
             SyncManager.Synchronize(true);
+            WaitForSync();
+        }
+
+        protected static void WaitForSync()
+        {
             var deadline = DateTime.Now.AddSeconds(60);
             while (LocalDB.GetConfigurationData().IsSynchronizing)
             {
