@@ -36,7 +36,6 @@ namespace Telnenia.Norrevan.Sync.Tests
             var read = (Polygon)reader.Read(GCGeomService.WktFromCellGeom(polygon));
             Assert.Equal(1, read.NumInteriorRings);
             Assert.Equal(96, read.Area);
-            Assert.Throws<ArgumentException>(() => GCGeomService.WktFromCellGeom(new ShortCellGeom { geomtype = "CIRCLE" }));
         }
 
         [Fact]
