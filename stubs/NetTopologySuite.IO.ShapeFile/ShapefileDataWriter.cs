@@ -35,8 +35,9 @@ namespace NetTopologySuite.IO
         {
             var list = features.ToList();
             if (list.Count == 0) return;
+            var columns = Header.Fields;
             var options = new ShapefileWriterOptions(Shapefile.GetShapeType(list[0].Geometry));
-            foreach (var column in Header.Fields)
+            foreach (var column in columns)
             {
                 switch (column.DbaseType)
                 {
@@ -60,7 +61,7 @@ namespace NetTopologySuite.IO
                 foreach (var feature in list)
                 {
                     writer.Geometry = feature.Geometry;
-                    foreach (var column in Header.Fields)
+                    foreach (var column in columns)
                     {
                         var value = feature.Attributes.Exists(column.Name) ? feature.Attributes[column.Name] : null;
                         var field = writer.Fields[column.Name];
