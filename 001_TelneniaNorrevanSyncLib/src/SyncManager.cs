@@ -664,7 +664,7 @@ namespace Telnenia.Norrevan.Sync.Lib
             switch (cellGeom.geomtype)
             {
                 case "POINT":
-                    kml.Append($"\t\t<Point><coordinates>{ cellGeom.coordinates[0][0]},{cellGeom.coordinates[0][1]},0</coordinates></Point>");
+                    kml.Append(FormattableString.Invariant($"\t\t<Point><coordinates>{ cellGeom.coordinates[0][0]},{cellGeom.coordinates[0][1]},0</coordinates></Point>"));
                     break;
                 case "POLYGON":
                     //Start of Polygon
@@ -676,7 +676,7 @@ namespace Telnenia.Norrevan.Sync.Lib
                     var numCoords = cellGeom.coordinates[0].Count;
                     for (int j = 0; j < numCoords; j += 2)
                     {
-                        kml.Append($"\t\t\t\t\t\t{cellGeom.coordinates[0][j]},{cellGeom.coordinates[0][j + 1]},0\n");
+                        kml.Append(FormattableString.Invariant($"\t\t\t\t\t\t{cellGeom.coordinates[0][j]},{cellGeom.coordinates[0][j + 1]},0\n"));
                     }
                     kml.Append("\t\t\t\t\t</coordinates>\n");
                     kml.Append("\t\t\t\t</LinearRing>\n");
@@ -692,7 +692,7 @@ namespace Telnenia.Norrevan.Sync.Lib
                         numCoords = cellGeom.coordinates[i].Count;
                         for (int j = 0; j < numCoords; j += 2)
                         {
-                            kml.Append($"\t\t\t\t\t\t{cellGeom.coordinates[i][j]},{cellGeom.coordinates[i][j + 1]},0\n");
+                            kml.Append(FormattableString.Invariant($"\t\t\t\t\t\t{cellGeom.coordinates[i][j]},{cellGeom.coordinates[i][j + 1]},0\n"));
                         }
                         kml.Append("\t\t\t\t\t</coordinates>\n");
                         kml.Append("\t\t\t\t</LinearRing>\n");
@@ -711,7 +711,7 @@ namespace Telnenia.Norrevan.Sync.Lib
                     numCoords = cellGeom.coordinates[0].Count;
                     for (int j = 0; j < numCoords; j += 2)
                     {
-                        kml.Append($"\t\t\t\t{cellGeom.coordinates[0][j]},{cellGeom.coordinates[0][j + 1]},0\n");
+                        kml.Append(FormattableString.Invariant($"\t\t\t\t{cellGeom.coordinates[0][j]},{cellGeom.coordinates[0][j + 1]},0\n"));
                     }
                     kml.Append("\t\t\t</coordinates>\n");
                     //End of Coordinates

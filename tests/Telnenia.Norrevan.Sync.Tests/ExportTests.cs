@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -84,7 +85,16 @@ namespace Telnenia.Norrevan.Sync.Tests
         public async Task RowsAreExportedAsOneShapefileAndKmlEach()
         {
             await AddAndSynchronize();
-            Assert.True(await Export(-1, false, false, true, true));
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+                Assert.True(await Export(-1, false, false, true, true));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var row = Output("Postes [ID 1]", "REGISTROS\\ID 102\\Registro 102 - Postes [ID 1]");
             Assert.Equal(102.0, Assert.Single(Shapefile.ReadAllFeatures(row + ".shp")).Attributes["ID"]);
