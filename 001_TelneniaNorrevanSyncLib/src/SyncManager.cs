@@ -172,11 +172,11 @@ namespace Telnenia.Norrevan.Sync.Lib
                 {
                     _exportStatus.CurrentStatus = CurrentExportStatus.WaitingSyncStop;
                     _exportStatus.ExportStart = DateTime.Now;
-                    while (_exportStatus.CurrentStatus == CurrentExportStatus.WaitingSyncStop)
+                    while (_exportStatus.CurrentStatus == CurrentExportStatus.WaitingSyncStop && LocalDB.GetConfigurationData().IsSynchronizing)
                     {
                         System.Threading.Thread.Sleep(200);
                     }
-                    if (_exportStatus.CurrentStatus != CurrentExportStatus.WaitingExportStart)
+                    if (_exportStatus.CurrentStatus != CurrentExportStatus.WaitingExportStart && _exportStatus.CurrentStatus != CurrentExportStatus.WaitingSyncStop)
                     {
                         return false;
                     }

@@ -277,7 +277,11 @@ namespace Telnenia.Norrevan.Sync.Lib
         private static async void Logoff(string sessionId)
         {
             var url = EnvironmentSettings.GetApiServerUrl() + "/api/Authentication/Logoff?session=" + sessionId;
-            await PostAsync(client, url, null);
+            try
+            {
+                await PostAsync(client, url, null);
+            }
+            catch { }
         }
         #endregion
 

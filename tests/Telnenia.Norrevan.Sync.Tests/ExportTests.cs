@@ -149,6 +149,18 @@ namespace Telnenia.Norrevan.Sync.Tests
             Assert.Equal(CurrentExportStatus.Inactive, SyncManager.GetExportStatus().CurrentStatus);
             Assert.True(File.Exists(Output("Redes Elétricas [ID 2]", "Redes Elétricas [ID 2].sql")));
             Assert.Single(Directory.GetFiles(Folder, "export\\*"));
+
+            config = LocalDB.GetConfigurationData();
+            config.IsSynchronizing = true;
+            LocalDB.SetConfigurationData(config);
+            var afterStop = Export(3, true, false, false, false);
+            deadline = DateTime.Now.AddSeconds(30);
+            while (SyncManager.GetExportStatus().CurrentStatus != CurrentExportStatus.WaitingSyncStop && DateTime.Now < deadline)
+                Thread.Sleep(50);
+            SyncManager.StopSynchronization();
+            Assert.Same(afterStop, await Task.WhenAny(afterStop, Task.Delay(30000)));
+            Assert.True(await afterStop);
+            Assert.True(File.Exists(Output("Áreas de Preservação [ID 3]", "Áreas de Preservação [ID 3].shp")));
         }
     }
 }

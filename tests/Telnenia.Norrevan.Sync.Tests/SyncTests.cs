@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Telnenia.Norrevan.Sync.Lib;
@@ -73,6 +77,51 @@ namespace Telnenia.Norrevan.Sync.Tests
             Assert.Empty(LocalDB.ListClientFeatureLinks(7, 1));
             Assert.Equal("foto 701", File.ReadAllText(LocalDB.GetFeaturePhotoCacheUrl(7, 701)));
             Assert.Equal("Success!!!", Assert.Single(LocalDB.GetConfigurationData().Clients).LastSyncMessage);
+        }
+
+        [Fact]
+        public async Task WithTheServiceOutOfReachTheClientFailsAndTheLogoffThrowsNothing()
+        {
+            await AddAndSynchronize();
+            var url = Environment.GetEnvironmentVariable("NORREVAN_API_SERVER_URL");
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Environment.SetEnvironmentVariable("NORREVAN_API_SERVER_URL", "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/v6");
+            probe.Stop();
+            var window = new WindowContext();
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(window);
+            try
+            {
+                Synchronize();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+                Environment.SetEnvironmentVariable("NORREVAN_API_SERVER_URL", url);
+            }
+
+            Assert.NotEqual("Success!!!", Assert.Single(LocalDB.GetConfigurationData().Clients).LastSyncMessage);
+            Assert.Empty(window.Thrown);
+        }
+
+        /// <summary>
+        /// Stands for the program's window thread, on which the sync is started: it runs what is
+        /// posted to it and keeps what that throws.
+        /// </summary>
+        private class WindowContext : SynchronizationContext
+        {
+            public readonly List<Exception> Thrown = new List<Exception>();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    SetSynchronizationContext(this);
+                    try { d(state); }
+                    catch (Exception e) { lock (Thrown) Thrown.Add(e); }
+                });
+            }
         }
 
         [Fact]
