@@ -139,12 +139,13 @@ namespace Telnenia.Norrevan.Sync.Lib
         };
 
         private static Boolean _stoppedByLackOfFreeSpace = false;
+        private static Int32 _exportRunning = 0;
 
         public static async System.Threading.Tasks.Task<Boolean> Export(String saveDirectory, Int32 clientID, Int32 featureID, Boolean exportFeatureAsShapefile, Boolean exportFeatureAsPostgreSQL, Boolean exportFiles, Boolean exportPhotos, Boolean exportLinks, Boolean exportGeometryShapefile, Boolean exportGeometryKML)
         {
             return await System.Threading.Tasks.Task.Run(() =>
             {
-                if (_exportStatus.CurrentStatus != CurrentExportStatus.Inactive)
+                if (_exportStatus.CurrentStatus != CurrentExportStatus.Inactive || System.Threading.Interlocked.Exchange(ref _exportRunning, 1) == 1)
                 {
                     return false;
                 }
@@ -354,7 +355,7 @@ namespace Telnenia.Norrevan.Sync.Lib
                                                         pgsqlOutputInsertValues += $"'{Convert.ToDateTime(val).ToString("yyyy-MM-dd")}'";
                                                         break;
                                                     case 'C':
-                                                        pgsqlOutputInsertValues += $"'{val.ToString().Replace("\\", "\\\\").Replace("'", "''")}'";
+                                                        pgsqlOutputInsertValues += $"'{val.ToString().Replace("'", "''")}'";
                                                         break;
                                                     case 'L':
                                                         pgsqlOutputInsertValues += Convert.ToBoolean(val) ? "TRUE" : "FALSE";
@@ -466,7 +467,7 @@ namespace Telnenia.Norrevan.Sync.Lib
                                                     kml.Append("\t\t</Style>\n");
                                                     break;
                                             }
-                                            kml.Append($"\t\t<name>{rowFileName}</name>\n");
+                                            kml.Append($"\t\t<name>{System.Security.SecurityElement.Escape(rowFileName)}</name>\n");
                                             kml.Append($"\t\t<description>\n");
                                             kml.Append($"\t\t\t<hr />\n");
                                             kml.Append($"\t\t\t<dl>\n");
@@ -642,6 +643,7 @@ namespace Telnenia.Norrevan.Sync.Lib
                     _exportStatus.ActiveClientFeatureRowsPhotosTotal = -1;
                     _exportStatus.ActiveClientFeatureRowsLinksExported = 0;
                     _exportStatus.ActiveClientFeatureRowsLinksTotal = -1;
+                    _exportRunning = 0;
                 }
                 return true;
             });
@@ -977,6 +979,10 @@ namespace Telnenia.Norrevan.Sync.Lib
                     System.IO.File.Delete("NorrevanSyncInstall.exe");
                 }
                 throw;
+            }
+            finally
+            {
+                stream.Dispose();
             }
             return true;
         }

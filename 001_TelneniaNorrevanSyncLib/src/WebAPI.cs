@@ -51,11 +51,12 @@ namespace Telnenia.Norrevan.Sync.Lib
         static async Task<HttpResponseMessage> TryGetAsync(HttpClient httpClient, string url)
         {
             HttpResponseMessage response = null;
-            var remainingTries = MAX_TRIES;
+            var remainingTries = MAX_TRIES - 1;
             do
             {
                 try
                 {
+                    response?.Dispose();
                     response = await httpClient.GetAsync(new Uri(url));
                     if (response.IsSuccessStatusCode || remainingTries == 0)
                         break;
@@ -75,13 +76,14 @@ namespace Telnenia.Norrevan.Sync.Lib
         {
             HttpResponseMessage response = null;
             HttpContent content = null;
-            var remainingTries = MAX_TRIES;
+            var remainingTries = MAX_TRIES - 1;
             do
             {
                 try
                 {
                     if (!String.IsNullOrEmpty(contentString))
                         content = new StringContent(contentString, Encoding.UTF8, "application/json");
+                    response?.Dispose();
                     response = await httpClient.PostAsync(new Uri(url), content);
                     if (response.IsSuccessStatusCode || remainingTries == 0)
                         break;
@@ -226,9 +228,12 @@ namespace Telnenia.Norrevan.Sync.Lib
         }
         public static async Task<SessionInfo> GetStandAloneSessionInfo(string login, string password)
         {
-            var sessionInfo = await Authenticate(login, password, new HttpClient());
-            Logoff(sessionInfo.SessionId);
-            return sessionInfo;
+            using (var standAloneClient = new HttpClient())
+            {
+                var sessionInfo = await Authenticate(login, password, standAloneClient);
+                Logoff(sessionInfo.SessionId);
+                return sessionInfo;
+            }
         }
 
         public static async Task<SessionInfo> StartSession(string login, string password)
@@ -261,6 +266,7 @@ namespace Telnenia.Norrevan.Sync.Lib
             SessionInfo session = JsonConvert.DeserializeObject<SessionInfo>(response, jsonSettings);
             if (session.User.Role != "admin")
             {
+                Logoff(session.SessionId);
                 throw new Exception("Usuário não é Administrador!");
             }
             return session;
@@ -500,11 +506,13 @@ namespace Telnenia.Norrevan.Sync.Lib
             url = await GetAsync(client, url);
             url = JsonConvert.DeserializeObject(url, jsonSettings).ToString();
 
-            HttpClient httpClient = new HttpClient() { Timeout = new TimeSpan(0, 1, 0, 0) };
-            var response = await TryGetAsync(httpClient, url);
-            if (response.IsSuccessStatusCode)
-                return await response.Content.ReadAsStreamAsync();
-            else throw new WebAPIException((await GetResponseErrorMessage(response)), new RequestData(url, RequestDataType.GET));
+            using (HttpClient httpClient = new HttpClient() { Timeout = new TimeSpan(0, 1, 0, 0) })
+            {
+                var response = await TryGetAsync(httpClient, url);
+                if (response.IsSuccessStatusCode)
+                    return await response.Content.ReadAsStreamAsync();
+                else throw new WebAPIException((await GetResponseErrorMessage(response)), new RequestData(url, RequestDataType.GET));
+            }
         }
 
 

@@ -61,6 +61,7 @@ namespace Telnenia.Norrevan.Sync.Lib.ShapeModule.Business
                     Console.WriteLine(obj);
                 }
             }
+            (enumerator as IDisposable)?.Dispose();
 
         }
 
