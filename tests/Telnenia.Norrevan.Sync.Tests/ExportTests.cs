@@ -134,10 +134,15 @@ namespace Telnenia.Norrevan.Sync.Tests
             config.IsSynchronizing = true;
             LocalDB.SetConfigurationData(config);
 
+            void WaitForWaitingSyncStop()
+            {
+                var deadline = DateTime.Now.AddSeconds(30);
+                while (SyncManager.GetExportStatus().CurrentStatus != CurrentExportStatus.WaitingSyncStop && DateTime.Now < deadline)
+                    Thread.Sleep(50);
+            }
+
             var first = Export(2, false, true, false, false);
-            var deadline = DateTime.Now.AddSeconds(30);
-            while (SyncManager.GetExportStatus().CurrentStatus != CurrentExportStatus.WaitingSyncStop && DateTime.Now < deadline)
-                Thread.Sleep(50);
+            WaitForWaitingSyncStop();
             Assert.Equal(CurrentExportStatus.WaitingSyncStop, SyncManager.GetExportStatus().CurrentStatus);
             Assert.False(await Export(-1, true, false, false, false));
 
@@ -154,9 +159,7 @@ namespace Telnenia.Norrevan.Sync.Tests
             config.IsSynchronizing = true;
             LocalDB.SetConfigurationData(config);
             var afterStop = Export(3, true, false, false, false);
-            deadline = DateTime.Now.AddSeconds(30);
-            while (SyncManager.GetExportStatus().CurrentStatus != CurrentExportStatus.WaitingSyncStop && DateTime.Now < deadline)
-                Thread.Sleep(50);
+            WaitForWaitingSyncStop();
             SyncManager.StopSynchronization();
             Assert.Same(afterStop, await Task.WhenAny(afterStop, Task.Delay(30000)));
             Assert.True(await afterStop);

@@ -25,10 +25,7 @@ namespace Telnenia.Norrevan.Sync.Tests
         {
             if (_service == null)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                var url = FreeLoopbackUrl();
                 _service = new MapService(new JObject());
                 _service.Start(url + "/");
                 Environment.SetEnvironmentVariable("NORREVAN_API_SERVER_URL", url + "/v6");
@@ -40,6 +37,18 @@ namespace Telnenia.Norrevan.Sync.Tests
                 foreach (var property in sample.Properties())
                     Store[property.Name] = property.Value;
             }
+        }
+
+        /// <summary>
+        /// An http address on a loopback port that nothing listens on.
+        /// </summary>
+        protected static string FreeLoopbackUrl()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return url;
         }
 
         protected static JObject Feature(int id)

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -84,10 +82,7 @@ namespace Telnenia.Norrevan.Sync.Tests
         {
             await AddAndSynchronize();
             var url = Environment.GetEnvironmentVariable("NORREVAN_API_SERVER_URL");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Environment.SetEnvironmentVariable("NORREVAN_API_SERVER_URL", "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/v6");
-            probe.Stop();
+            Environment.SetEnvironmentVariable("NORREVAN_API_SERVER_URL", FreeLoopbackUrl() + "/v6");
             var window = new WindowContext();
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(window);
