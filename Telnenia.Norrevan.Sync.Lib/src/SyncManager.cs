@@ -321,7 +321,7 @@ namespace Telnenia.Norrevan.Sync.Lib
                                     var numAttributes = gd.attributeNames.Count;
                                     for (int j = 0; j < numAttributes; j++)
                                     {
-                                        gdAttrValues.Add(gd.attributeNames[j], (gd.attributeValues as List<object>)[j]);
+                                        gdAttrValues.Add(gd.attributeNames[j], gd.attributeValues[j]);
                                     }
                                     var pgsqlOutputInsertValues = "";
                                     foreach (var header in shapefileHeaderColumns)
@@ -435,7 +435,7 @@ namespace Telnenia.Norrevan.Sync.Lib
                                             var numAttributes = geomData[i].attributeNames.Count;
                                             for (int j = 0; j < numAttributes; j++)
                                             {
-                                                attributesDict.Add(geomData[i].attributeNames[j], (geomData[i].attributeValues as List<object>)[j]);
+                                                attributesDict.Add(geomData[i].attributeNames[j], geomData[i].attributeValues[j]);
                                             }
 
 
